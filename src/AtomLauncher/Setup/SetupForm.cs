@@ -101,7 +101,7 @@ internal sealed class SetupForm : Form
         _worker.DoWork += (_, _) =>
         {
             Program.RunInstall(
-                new Progress<string>(s => _worker.ReportProgress(0, s)),
+                new WorkerProgress(_worker),
                 _desktop.Checked,
                 noLaunch: true);
         };
@@ -146,5 +146,11 @@ internal sealed class SetupForm : Form
         _bar.Style = ProgressBarStyle.Marquee;
         _status.Text = "Установка…";
         _worker.RunWorkerAsync();
+    }
+
+    // Reports on the worker itself, so each one is raised in order before the worker completes.
+    private sealed class WorkerProgress(BackgroundWorker worker) : IProgress<string>
+    {
+        public void Report(string value) => worker.ReportProgress(0, value);
     }
 }
