@@ -93,6 +93,8 @@ internal sealed class SetupForm : Form
         };
         _cancel.FlatAppearance.BorderColor = Color.FromArgb(60, 64, 70);
         _cancel.Click += (_, _) => Close();
+        // The close box stays live while the install runs, so closing is refused until the worker completes.
+        FormClosing += (_, e) => { if (_worker.IsBusy) e.Cancel = true; };
 
         Controls.AddRange(new Control[] { title, subtitle, _desktop, _bar, _status, _install, _cancel });
 
